@@ -15,7 +15,8 @@ check() { # name, expected exit code, expected output, command...
 }
 
 # The update guard, called with the two install roots under the local application data folder.
-programs=$home/.local/share/Programs phone=$home/.local/share/Programs/CellMasterProUSB pc=$home/.local/share/Programs/CellMasterWhatsAppPC
+programs=$home/.local/share/Programs
+phone=$programs/CellMasterProUSB pc=$programs/CellMasterWhatsAppPC
 guard() { HOME=$home XDG_DATA_HOME=$home/.local/share mono build/CellMasterUpdateGuard.exe "$@"; }
 old() { mkdir -p "$1/resources/app" && echo "{\"name\": \"$2\"}" > "$1/resources/app/package.json"; }
 fresh() { rm -rf "$programs"; old "$phone/app-1.0.5" cellmaster-pro-desktop; old "$pc/app-0.1.1" cellmaster-whatsapp-pc; }
