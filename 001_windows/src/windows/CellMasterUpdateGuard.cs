@@ -40,20 +40,20 @@ internal class UpdateGuard {
     try {
       string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
       string phoneRoot = Path.Combine(programs, "CellMasterProUSB");
-      string pc = Path.Combine(programs, "CellMasterWhatsAppPC");
-      if (args.Length != 2 || !Same(args[0], phoneRoot) || !Same(args[1], pc)) throw new Exception("Ruta de actualización inválida.");
+      string pcRoot = Path.Combine(programs, "CellMasterWhatsAppPC");
+      if (args.Length != 2 || !Same(args[0], phoneRoot) || !Same(args[1], pcRoot)) throw new Exception("Ruta de actualización inválida.");
       string[] names = new string[] { "CellMasterPro", "CellMasterWhatsAppPC", "cellmaster-whatsapp-pc" };
       foreach (var name in names) foreach (var process in Process.GetProcessesByName(name)) {
         using (process) {
           try {
             var path = process.MainModule.FileName;
-            if (path.StartsWith(phoneRoot + "\\", StringComparison.OrdinalIgnoreCase) || path.StartsWith(pc + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception("Cierra todas las ventanas de Cell Master y WhatsApp PC antes de actualizar.");
+            if (path.StartsWith(phoneRoot + "\\", StringComparison.OrdinalIgnoreCase) || path.StartsWith(pcRoot + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception("Cierra todas las ventanas de Cell Master y WhatsApp PC antes de actualizar.");
           } catch (Exception) { throw new Exception("Cierra Cell Master y WhatsApp PC antes de actualizar. No se cerrarán automáticamente."); }
         }
       }
       foreach (var version in Versions) Validate(phoneRoot, version, "cellmaster-pro-desktop");
-      Validate(pc, "0.1.0", "cellmaster-whatsapp-pc");
-      Validate(pc, "0.1.1", "cellmaster-whatsapp-pc");
+      Validate(pcRoot, "0.1.0", "cellmaster-whatsapp-pc");
+      Validate(pcRoot, "0.1.1", "cellmaster-whatsapp-pc");
       return 0;
     } catch (Exception ex) { Console.WriteLine(ex.Message); return 10; }
   }
